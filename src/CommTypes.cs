@@ -66,7 +66,7 @@ namespace LivenessDetection.WindowsSDK
     }
 
     [DataContractAttribute]
-    public class UpdateUserInfoResult
+    public partial class UpdateUserInfoResult
     {
         [DataMemberAttribute]
         public int rtn;
@@ -157,7 +157,7 @@ namespace LivenessDetection.WindowsSDK
     // basic.py 1vN
 
     [DataContractAttribute]
-    public class UploadRepo
+    public partial class UploadRepo
     {
         /// <summary>
         /// Defaults to 1, so UploadToRepo and Retrieval never need to set it.
@@ -180,7 +180,7 @@ namespace LivenessDetection.WindowsSDK
     }
 
     [DataContractAttribute]
-    public class UserInfo1vN
+    public partial class UserInfo1vN
     {
         [DataMemberAttribute]
         public string user_id;
@@ -284,7 +284,7 @@ namespace LivenessDetection.WindowsSDK
     public class Repo_Result
     {
         /// <summary>
-        /// No method shown here sends or reads this type.
+        /// Read as UpdateUserInfoResult.repo_result.
         /// </summary>
         [DataMemberAttribute]
         public bool in_repo;

@@ -305,9 +305,18 @@ namespace LivenessDetection.WindowsSDK
                         return;
                     }
 
-                    // This Bitmap wraps the camera's own buffer without copying it. That is why
-                    // m_camFrame below is a separate copy made with new Bitmap(b1).
-                    Bitmap b1 = new Bitmap(nWidth, nHeight, 3 * nWidth, System.Drawing.Imaging.PixelFormat.Format24bppRgb, pData);
+                    // A Bitmap of its own, filled row by row from the camera's buffer (width*3
+                    // bytes a row), so the camera may reuse its buffer once this returns.
+                    Bitmap b1 = new Bitmap(nWidth, nHeight, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                    System.Drawing.Imaging.BitmapData datCam = b1.LockBits(new Rectangle(0, 0, nWidth, nHeight),
+                        System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                    byte[] arrRow = new byte[3 * nWidth];
+                    for (int y = 0; y < nHeight; y++)
+                    {
+                        System.Runtime.InteropServices.Marshal.Copy(pData + y * arrRow.Length, arrRow, 0, arrRow.Length);
+                        System.Runtime.InteropServices.Marshal.Copy(arrRow, 0, datCam.Scan0 + y * datCam.Stride, arrRow.Length);
+                    }
+                    b1.UnlockBits(datCam);
 
                     if(m_bFlipCamera)
                         b1.RotateFlip(RotateFlipType.RotateNoneFlipX);

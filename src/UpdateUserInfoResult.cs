@@ -3,18 +3,8 @@ using System.Runtime.Serialization;
 
 namespace LivenessDetection.WindowsSDK
 {
-    [DataContract]
-    public class UpdateUserInfoResult
+    public partial class UpdateUserInfoResult
     {
-        [DataMember]
-        public int rtn;
-
-        [DataMember]
-        public String message;
-
-        [DataMember]
-        public Idcard_Ocr_Result idcard_ocr_result = new Idcard_Ocr_Result();
-
         [DataMember]
         public Watermark_Result watermark_result = new Watermark_Result();
 

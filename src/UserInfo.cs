@@ -3,20 +3,9 @@ using System.Runtime.Serialization;
 
 namespace LivenessDetection.WindowsSDK
 {
-    [DataContract]
-    public class UserInfo
-    {
-        [DataMember]
-        public String image_content;
-    }
-
-    [DataContract]
-    public class UserInfo1vN
+    public partial class UserInfo1vN
     {
         [DataMember]
         public int label = 1;
-
-        [DataMember]
-        public String image_content = "";
     }
 }

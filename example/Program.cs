@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using LivenessDetection.WindowsSDK;
 
@@ -38,6 +39,16 @@ namespace Example
             {
                 File.WriteAllBytes("liveness.jpg", wrapper.GetJPG());
                 Console.WriteLine("liveness.jpg written, FullData length " + wrapper.FullData().Length);
+            }
+
+            // with the cloud service's URL: a camera frame as the user's database image, the session against it
+            if (args.Length > 0 && nState == 2)
+            {
+                string strFrame = Directory.GetFiles(Environment.GetEnvironmentVariable("CAMERA_FRAMES").Split(Path.PathSeparator)[0]).OrderBy(f => f).First();
+                double dblLikeness = 0;
+                bool bUploaded = SaaSinterface.UploadImage(args[0], "example-user", File.ReadAllBytes(strFrame), "testid", "testid");
+                bool bSame = SaaSinterface.CompareDLB(args[0], "example-user", wrapper.FullData(), ref dblLikeness, "testid", "testid");
+                Console.WriteLine("uploaded: " + bUploaded + ", same person: " + bSame + ", likeness: " + dblLikeness.ToString("0.0"));
             }
             wrapper.Dispose();
             return nState == 2 ? 0 : 1;

@@ -385,7 +385,10 @@ namespace LivenessDetection.WindowsSDK
             }
             catch(Exception e)
             {
-                System.Windows.Forms.MessageBox.Show("In WebCamCallBack " + e.ToString());
+                if (m_cbErrorHandler != null)
+                    m_cbErrorHandler("In WebCamCallBack " + e.ToString());
+                else
+                    System.Windows.Forms.MessageBox.Show("In WebCamCallBack " + e.ToString());
                 return;
             }
         }

@@ -119,6 +119,11 @@ namespace Tests
                 wrapper.CancelLinveness();
                 Assert.Equal(Color.Blue.ToArgb(), session.colorLeft.ToArgb());
 
+                // cancelled: no more frames
+                int nFrames = session.lstFrameSizes.Count;
+                Thread.Sleep(200);
+                Assert.Equal(nFrames, session.lstFrameSizes.Count);
+
                 // a ratio of 0.5 cuts the centre: 32 + 4 wide, 24 - 4 high
                 wrapper.SetFlipCamera(false);
                 wrapper.SetNeedSubImage(true, 0.5f);
@@ -138,8 +143,9 @@ namespace Tests
         }
 
         [Fact]
-        public void Job1_UnreadableFrameReachesCameraError()
+        public void Job1_CameraFailuresReachTheCallbacks()
         {
+            // an unreadable frame reaches cbCamera
             string strFolder = DrawFrames();
             File.WriteAllText(Path.Combine(strFolder, "frame.png"), "no image");
             using (LivenessControlWrapper wrapper = NewWrapper(1, 10, strFolder))
@@ -148,6 +154,17 @@ namespace Tests
                 Assert.True(session.evFrame.WaitOne(5000));
                 wrapper.CancelLinveness();
                 Assert.True(session.nCameraErrors > 0);
+            }
+
+            // an exception in the caller's frame callback reaches the ErrorCallback, not a MessageBox
+            using (LivenessControlWrapper wrapper = NewWrapper(1, 10, DrawFrames(ChangingFrames)))
+            {
+                ManualResetEvent evError = new ManualResetEvent(false);
+                wrapper.StartLiveness(bmp => { evError.Set(); throw new ArgumentException("drawing failed"); },
+                    (ref Liveness_Detect_Result r) => { }, a => { }, t => { }, () => { });
+                Assert.True(evError.WaitOne(5000));
+                wrapper.CancelLinveness();
+                Assert.Contains("In WebCamCallBack", m_lstErrors.First());
             }
         }
 

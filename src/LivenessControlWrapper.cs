@@ -119,8 +119,8 @@ namespace LivenessDetection.WindowsSDK
 
         private bool m_bNeedSubImage = false;
         /// <summary>
-        /// A ratio outside (0, 1] turns the centre crop off whatever bNeedSubImag says, so the crop
-        /// size is never 0 or larger than the frame.
+        /// A ratio outside (0, 1] turns the centre crop off whatever bNeedSubImag says. WebCamCallBack
+        /// keeps the crop at least 4 high and no wider than the frame.
         /// </summary>
         public void SetNeedSubImage(bool bNeedSubImag, float fRadio)
         {
@@ -159,6 +159,7 @@ namespace LivenessDetection.WindowsSDK
 
             m_AsyLive.CancelLiveness();
             m_AsyLive.Dispose();
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>
@@ -217,8 +218,8 @@ namespace LivenessDetection.WindowsSDK
             m_cam.SwitchCamera();
 
             // restore
-            m_cam.Start(WebCamCallBack, m_nWidth, m_nHeight, m_nFPS);
-            m_AsyLive.StartLiveness(TryGetImage, OnLivenessEvent);
+            if (m_cam.Start(WebCamCallBack, m_nWidth, m_nHeight, m_nFPS))
+                m_AsyLive.StartLiveness(TryGetImage, OnLivenessEvent);
         }
 
         // get camera id
@@ -269,6 +270,7 @@ namespace LivenessDetection.WindowsSDK
                     ms = new System.IO.MemoryStream();
                     img.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
                     m_arrJPG = ((System.IO.MemoryStream)ms).ToArray();
+                    img.Dispose();
                 }
             }
         }
@@ -329,8 +331,8 @@ namespace LivenessDetection.WindowsSDK
                         // exactly width*3 bytes.
                         int nCutWidth = (int)(nWidth * m_fRadio);
                         int nCutHeight = (int)(nHeight * m_fRadio);
-                        nCutWidth = nCutWidth - nCutWidth % 4 + 4;
-                        nCutHeight = nCutHeight - nCutHeight % 4 - 4;
+                        nCutWidth = Math.Min(nCutWidth - nCutWidth % 4 + 4, nWidth - nWidth % 4);
+                        nCutHeight = Math.Max(nCutHeight - nCutHeight % 4 - 4, 4);
 
                         System.Drawing.Rectangle rcSub = new System.Drawing.Rectangle(
                             (int)((nWidth - nCutWidth) * 0.5),

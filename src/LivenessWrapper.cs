@@ -98,7 +98,9 @@ namespace LivenessDetection.WindowsSDK
                 CancelLiveness();
                 m_bAllowRunning = false;
             }
-            m_Live.UnInit();
+            if (m_Live != null)
+                m_Live.UnInit();
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>
@@ -132,6 +134,7 @@ namespace LivenessDetection.WindowsSDK
 
                 ParameterizedThreadStart threadJs = new ParameterizedThreadStart(ThreadLiveness);
                 m_ThreadLive = new Thread(threadJs);
+                m_bAllowRunning = true;
                 m_ThreadLive.Start();
 
                 return true;
@@ -210,8 +213,6 @@ namespace LivenessDetection.WindowsSDK
         {
             try
             {
-                m_bAllowRunning = true;
-
                 byte[] data = null;
                 int length = 0;
                 int width = 0, height = 0, depth = 0;

@@ -217,10 +217,10 @@ namespace LivenessDetection.WindowsSDK
         public static string PostDataToServer(string url, string data, string method)
         {
             string resultData = "";
-            HttpWebRequest httpRequest = WebRequest.Create(url) as HttpWebRequest;
 
             try
             {
+                HttpWebRequest httpRequest = WebRequest.Create(url) as HttpWebRequest;
                 if (method != null)
                 {
                     if (method == "GET")
@@ -249,6 +249,9 @@ namespace LivenessDetection.WindowsSDK
             catch (System.Net.WebException)
             {
             }
+            catch (UriFormatException)
+            {
+            }
 
             return resultData;
         }
@@ -259,7 +262,8 @@ namespace LivenessDetection.WindowsSDK
             try
             {
                 ms = new MemoryStream();
-                Bitmap.Save(ms, Bitmap.RawFormat);
+                // a Bitmap made in memory has no encoder of its own, so it is saved as PNG
+                Bitmap.Save(ms, Bitmap.RawFormat.Equals(ImageFormat.MemoryBmp) ? ImageFormat.Png : Bitmap.RawFormat);
                 byte[] byteImage = new Byte[ms.Length];
                 byteImage = ms.ToArray();
 
@@ -439,6 +443,9 @@ namespace LivenessDetection.WindowsSDK
                 sysarrActionType[k] = arrActionTypeRE[k];
                 sysarrActionStatus[k] = arrActionResultRE[k];
             }
+
+            if (!SysUploadChoice)
+                return;
 
             //使用线程获取反馈上传结果
             System.Threading.Thread m_BeginThread = new System.Threading.Thread(new System.Threading.ThreadStart(ThreadChild));

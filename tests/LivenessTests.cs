@@ -267,6 +267,15 @@ namespace Tests
             Assert.Contains("own", Encoding.UTF8.GetString(Convert.FromBase64String(strPackage)));
             wrapper.Dispose();
             Assert.Empty(m_lstErrors);
+
+            // a session cancelled at once takes no frame after the cancel
+            int nFrames = 0;
+            wrapper = new LivenessWrapper(1, 10, 0, m_lstErrors.Add);
+            wrapper.StartLiveness((ref byte[] b, ref int l, ref int w, ref int h, ref int d) => { nFrames++; return false; }, null);
+            wrapper.CancelLiveness();
+            int nAtCancel = nFrames;
+            Thread.Sleep(200);
+            Assert.Equal(nAtCancel, nFrames);
         }
 
         [Fact]

@@ -39,6 +39,12 @@ namespace Tests
             Sysinfo.ResponseResult = null;
             using (Bitmap bmp = new Bitmap(32, 32))
             {
+                // the user chose not to upload
+                Sysinfo.uploaddata("Security", "1.2.3", bmp, 4, 1, new[] { 1, 3 }, new[] { 1, 0 }, false,
+                    m_fixture.strUrl + "/feedback");
+                Thread.Sleep(1000);
+                Assert.Null(Sysinfo.ResponseResult);
+
                 Sysinfo.uploaddata("Security", "1.2.3", bmp, 4, 1, new[] { 1, 3 }, new[] { 1, 0 }, true,
                     m_fixture.strUrl + "/feedback");
                 for (int i = 0; i < 100 && Sysinfo.ResponseResult == null; i++)
@@ -87,6 +93,7 @@ namespace Tests
 
             Assert.Equal(0, JSON.parse<BasicResult>(Sysinfo.PostDataToServer(m_fixture.strUrl + "/feedback", null, "GET")).rtn);
             Assert.Equal("", Sysinfo.PostDataToServer("http://127.0.0.1:" + ServerFixture.FreePort() + "/feedback", "{}", "POST"));
+            Assert.Equal("", Sysinfo.PostDataToServer("", "{}", "POST"));
         }
     }
 }

@@ -104,7 +104,7 @@ namespace LivenessDetection.WindowsSDK
 
         private int m_nWidth = 640;
         private int m_nHeight = 480;
-        private float m_fRadio = 0.5f;
+        private float m_fRatio = 0.5f;
         private int m_nFPS = 30;
         /// <summary>
         /// Only used on the next Start, from StartLiveness or SwitchCamera. It does not change a
@@ -119,14 +119,14 @@ namespace LivenessDetection.WindowsSDK
 
         private bool m_bNeedSubImage = false;
         /// <summary>
-        /// A ratio outside (0, 1] turns the centre crop off whatever bNeedSubImag says. WebCamCallBack
+        /// A ratio outside (0, 1] turns the centre crop off whatever bNeedSubImage says. WebCamCallBack
         /// keeps the crop at least 4 high and no wider than the frame.
         /// </summary>
-        public void SetNeedSubImage(bool bNeedSubImag, float fRadio)
+        public void SetNeedSubImage(bool bNeedSubImage, float fRatio)
         {
-            m_bNeedSubImage = bNeedSubImag;
-            m_fRadio = fRadio;
-            if (m_fRadio <= 0.0f || m_fRadio > 1.0f)
+            m_bNeedSubImage = bNeedSubImage;
+            m_fRatio = fRatio;
+            if (m_fRatio <= 0.0f || m_fRatio > 1.0f)
             {
                 m_bNeedSubImage = false;
             }
@@ -300,7 +300,7 @@ namespace LivenessDetection.WindowsSDK
                 {
                     // A null buffer with a valid format is reported as a camera error, and the
                     // frame is dropped.
-                    if (pData == (IntPtr)0)
+                    if (pData == IntPtr.Zero)
                     {
                         if (m_cbCameraError != null)
                             m_cbCameraError();
@@ -309,8 +309,8 @@ namespace LivenessDetection.WindowsSDK
 
                     // A Bitmap of its own, filled row by row from the camera's buffer (width*3
                     // bytes a row), so the camera may reuse its buffer once this returns.
-                    Bitmap b1 = new Bitmap(nWidth, nHeight, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-                    System.Drawing.Imaging.BitmapData datCam = b1.LockBits(new Rectangle(0, 0, nWidth, nHeight),
+                    Bitmap bmpFrame = new Bitmap(nWidth, nHeight, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                    System.Drawing.Imaging.BitmapData datCam = bmpFrame.LockBits(new Rectangle(0, 0, nWidth, nHeight),
                         System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
                     byte[] arrRow = new byte[3 * nWidth];
                     for (int y = 0; y < nHeight; y++)
@@ -318,10 +318,10 @@ namespace LivenessDetection.WindowsSDK
                         System.Runtime.InteropServices.Marshal.Copy(pData + y * arrRow.Length, arrRow, 0, arrRow.Length);
                         System.Runtime.InteropServices.Marshal.Copy(arrRow, 0, datCam.Scan0 + y * datCam.Stride, arrRow.Length);
                     }
-                    b1.UnlockBits(datCam);
+                    bmpFrame.UnlockBits(datCam);
 
                     if(m_bFlipCamera)
-                        b1.RotateFlip(RotateFlipType.RotateNoneFlipX);
+                        bmpFrame.RotateFlip(RotateFlipType.RotateNoneFlipX);
 
                     // gen subimage
                     if (m_bNeedSubImage)
@@ -329,8 +329,8 @@ namespace LivenessDetection.WindowsSDK
                         // Example with 640x480 and ratio 0.5: the cut is 324x236, starting at
                         // (158, 122). A width that is a multiple of 4 makes each 24-bit row
                         // exactly width*3 bytes.
-                        int nCutWidth = (int)(nWidth * m_fRadio);
-                        int nCutHeight = (int)(nHeight * m_fRadio);
+                        int nCutWidth = (int)(nWidth * m_fRatio);
+                        int nCutHeight = (int)(nHeight * m_fRatio);
                         nCutWidth = Math.Min(nCutWidth - nCutWidth % 4 + 4, nWidth - nWidth % 4);
                         nCutHeight = Math.Max(nCutHeight - nCutHeight % 4 - 4, 4);
 
@@ -340,14 +340,14 @@ namespace LivenessDetection.WindowsSDK
                             nCutWidth, nCutHeight);
 
                         Bitmap subImg = new Bitmap(
-                            (int)nCutWidth, (int)nCutHeight, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                            nCutWidth, nCutHeight, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
                         Graphics graph = Graphics.FromImage(subImg);
                         graph.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
-                        graph.DrawImage(b1, new System.Drawing.Rectangle(0, 0, nCutWidth, nCutHeight),
+                        graph.DrawImage(bmpFrame, new System.Drawing.Rectangle(0, 0, nCutWidth, nCutHeight),
                             rcSub, GraphicsUnit.Pixel);
                         graph.Dispose();
 
-                        b1 = subImg;
+                        bmpFrame = subImg;
                     }
                     
                     // Waits at most 1 s. If TryGetImage holds the lock, this frame is not stored
@@ -359,14 +359,14 @@ namespace LivenessDetection.WindowsSDK
                         if (m_camFrame != null)
                             m_camFrame.Dispose();
 
-                        m_camFrame = new Bitmap(b1);
+                        m_camFrame = new Bitmap(bmpFrame);
 
                         Monitor.Exit(m_ImageLocker);
                     }
 
                     // Receives the mirrored or cropped frame, not the copy stored for the engine.
                     if (m_cbUpdateCam != null)
-                        m_cbUpdateCam(b1);
+                        m_cbUpdateCam(bmpFrame);
 
                     m_nFrameCount++;
 

@@ -132,8 +132,7 @@ namespace LivenessDetection.WindowsSDK
                 // call back
                 m_cbEventHandler = funcLivenessEvent;
 
-                ParameterizedThreadStart threadJs = new ParameterizedThreadStart(ThreadLiveness);
-                m_ThreadLive = new Thread(threadJs);
+                m_ThreadLive = new Thread(ThreadLiveness);
                 m_bAllowRunning = true;
                 m_ThreadLive.Start();
 

@@ -164,8 +164,7 @@ namespace LivenessDetection.WindowsSDK
 
         private static string GetOS()
         {
-            OperatingSystem os = Environment.OSVersion;
-            return os.VersionString;
+            return Environment.OSVersion.VersionString;
         }
 
         private static string GetCpu()
@@ -195,14 +194,14 @@ namespace LivenessDetection.WindowsSDK
         private static string GetMem()
         {
             long minstalledmemory = 0;
-            ManagementClass mimstalledmemory = new ManagementClass("Win32_PhysicalMemory");
-            ManagementObjectCollection mominstalledmemory = mimstalledmemory.GetInstances();
+            ManagementClass mcinstalledmemory = new ManagementClass("Win32_PhysicalMemory");
+            ManagementObjectCollection mominstalledmemory = mcinstalledmemory.GetInstances();
             foreach (ManagementObject mo in mominstalledmemory)
             {
                 minstalledmemory += long.Parse(mo.Properties["Capacity"].Value.ToString());
             }
             mominstalledmemory.Dispose();
-            mimstalledmemory.Dispose();
+            mcinstalledmemory.Dispose();
 
             minstalledmemory /= 1024;
             minstalledmemory /= 1024;
@@ -264,10 +263,7 @@ namespace LivenessDetection.WindowsSDK
                 ms = new MemoryStream();
                 // a Bitmap made in memory has no encoder of its own, so it is saved as PNG
                 Bitmap.Save(ms, Bitmap.RawFormat.Equals(ImageFormat.MemoryBmp) ? ImageFormat.Png : Bitmap.RawFormat);
-                byte[] byteImage = new Byte[ms.Length];
-                byteImage = ms.ToArray();
-
-                return byteImage;
+                return ms.ToArray();
             }
             catch (ArgumentNullException ex)
             {
@@ -286,10 +282,7 @@ namespace LivenessDetection.WindowsSDK
             {
                 ms = new MemoryStream();
                 image.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
-                byte[] byteImage = new Byte[ms.Length];
-                byteImage = ms.ToArray();
-
-                return byteImage;
+                return ms.ToArray();
             }
             catch (ArgumentNullException ex)
             {
@@ -448,8 +441,7 @@ namespace LivenessDetection.WindowsSDK
                 return;
 
             //使用线程获取反馈上传结果
-            System.Threading.Thread m_BeginThread = new System.Threading.Thread(new System.Threading.ThreadStart(ThreadChild));
-            m_BeginThread.Start();
+            new System.Threading.Thread(ThreadChild).Start();
         }
 
     }

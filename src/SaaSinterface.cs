@@ -50,11 +50,11 @@ namespace LivenessDetection.WindowsSDK
 
         public static bool CompareImage(string SaasUrl, string userid, byte[] buff, ref CompareResult cr)
         {
-            CompareImageData upd = new CompareImageData();
-            upd.query_image_content = Convert.ToBase64String(buff);
-            upd.user_id = userid;
+            CompareImageData cid = new CompareImageData();
+            cid.query_image_content = Convert.ToBase64String(buff);
+            cid.user_id = userid;
             
-            string parms = JSON.JsonToString(upd);
+            string parms = JSON.JsonToString(cid);
             // This call and several below send fixed "testid" values as both credentials, not
             // caller-supplied ones.
             string response = PostToInterface(SaasUrl + "/face/v1/application/identity_verification/face_verification", parms, "testid", "testid");
@@ -69,7 +69,7 @@ namespace LivenessDetection.WindowsSDK
                     {
                         // pair_verify_result 0 means the same person; cr still holds the full
                         // parsed reply either way.
-                        return cr.pair_verify_result == 0 ? true : false;
+                        return cr.pair_verify_result == 0;
                     }
 
                 }
@@ -91,15 +91,15 @@ namespace LivenessDetection.WindowsSDK
         public static bool CompareDLB(string SaasUrl, string userid, string strBase64DLB, 
             ref double dblLikeness, string strAccessID, string strAccessKey)
         {
-            CompareDlbData upd = new CompareDlbData();
-            upd.query_image_content = "";
-            upd.user_id = userid;
+            CompareDlbData cdd = new CompareDlbData();
+            cdd.query_image_content = "";
+            cdd.user_id = userid;
 
-            upd.query_image_package = strBase64DLB;
-            upd.query_image_package_check_same_person = false;
-            upd.query_image_package_return_image_list = false;
+            cdd.query_image_package = strBase64DLB;
+            cdd.query_image_package_check_same_person = false;
+            cdd.query_image_package_return_image_list = false;
 
-            string parms = JSON.JsonToString(upd);
+            string parms = JSON.JsonToString(cdd);
             string response = PostToInterface(SaasUrl + "/face/v1/application/identity_verification/face_verification", 
                 parms, strAccessID, strAccessKey);
 
@@ -112,7 +112,7 @@ namespace LivenessDetection.WindowsSDK
                     if (cr.rtn == 0)
                     {
                         dblLikeness = cr.pair_verify_similarity;
-                        return cr.pair_verify_result == 0 ? true : false;
+                        return cr.pair_verify_result == 0;
                     }
 
                 }
@@ -229,7 +229,7 @@ namespace LivenessDetection.WindowsSDK
                     if (cr.rtn == 0)
                     {
                         dblLikeness = cr.verify_result.similarity;
-                        return cr.verify_result.is_pass ? true : false;
+                        return cr.verify_result.is_pass;
                     }
 
                 }
@@ -247,14 +247,14 @@ namespace LivenessDetection.WindowsSDK
             // replaced.
             cr.rtn = -1;
 
-            QueryFacePair cin = new QueryFacePair();
-            cin.query_image_content = Convert.ToBase64String(buff);
-            cin.database_image_content = Convert.ToBase64String(buff2);
-            cin.database_image_type = 4;        // bgr24
+            QueryFacePair qfp = new QueryFacePair();
+            qfp.query_image_content = Convert.ToBase64String(buff);
+            qfp.database_image_content = Convert.ToBase64String(buff2);
+            qfp.database_image_type = 4;        // bgr24
             // Sent as a string, matching the contract field type.
-            cin.true_negative_rate = "99.9";
+            qfp.true_negative_rate = "99.9";
 
-            string parms = JSON.JsonToString(cin);
+            string parms = JSON.JsonToString(qfp);
             string response = PostToInterface(SaasUrl + "/face/v1/algorithm/recognition/face_pair_verification", parms, 
                 strAccessID, strAccessKey);
 
@@ -266,7 +266,7 @@ namespace LivenessDetection.WindowsSDK
 
                     if (cr.rtn == 0)
                     {
-                        return cr.pair_verify_result == 0 ? true : false;
+                        return cr.pair_verify_result == 0;
                     }
 
                 }
@@ -294,8 +294,7 @@ namespace LivenessDetection.WindowsSDK
             {
                 try
                 {
-                    BasicResult cr = new BasicResult();
-                    cr = JSON.parse<BasicResult>(response);
+                    BasicResult cr = JSON.parse<BasicResult>(response);
 
                     return cr.rtn == 0;
                 }
@@ -345,8 +344,7 @@ namespace LivenessDetection.WindowsSDK
                 string returnVal = string.Empty;
                 byte[] bytes = System.Text.Encoding.UTF8.GetBytes(parms);
 
-                WebRequest wr = WebRequest.Create(urlStr);
-                HttpWebRequest http = (HttpWebRequest)wr;
+                HttpWebRequest http = (HttpWebRequest)WebRequest.Create(urlStr);
                 http.Method = "POST";
                 http.ContentType = "application/json";
                 http.ContentLength = bytes.Length;

@@ -63,7 +63,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job6_UploadImageThenCheckUserID()
+        public void UploadImageThenCheckUserID()
         {
             Assert.True(SaaSinterface.UploadImage(m_strUrl, "alice", Photo(4), "testid", "testid"));
             Assert.True(SaaSinterface.CheckUserID(m_strUrl, "alice"));
@@ -72,7 +72,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job7_CompareImageWithTheUser()
+        public void CompareImageWithTheUser()
         {
             Assert.True(SaaSinterface.UploadImage(m_strUrl, "bob", Photo(4), "testid", "testid"));
             CompareResult cr = new CompareResult();
@@ -84,7 +84,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job8_CompareDLBOfASessionPackage()
+        public void CompareDLBOfASessionPackage()
         {
             string strFolder = LivenessTests.DrawFrames(LivenessTests.ChangingFrames);
             Environment.SetEnvironmentVariable("CAMERA_FRAMES", strFolder);
@@ -107,7 +107,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job9_UploadUserInfoThenCompareImageNewInterface()
+        public void UploadUserInfoThenCompareImageNewInterface()
         {
             UpdateUserInfoResult res = new UpdateUserInfoResult();
             Assert.True(SaaSinterface.UploadUserInfo(m_strUrl, "session-1", Photo(4), 1, ref res));
@@ -120,7 +120,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job10_CompareFacePair()
+        public void CompareFacePairTellsSameFromOther()
         {
             CompareResult cr = new CompareResult();
             Assert.True(SaaSinterface.CompareFacePair(m_strUrl, Photo(4), Photo(4), ref cr, "testid", "testid"));
@@ -129,7 +129,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job11_RepositoryRetrieval()
+        public void RepositoryRetrieval()
         {
             Assert.True(SaaSinterface.UploadToRepo(m_strUrl, "testid", "testid", "left", Photo(0)));
             Assert.True(SaaSinterface.UploadToRepo(m_strUrl, "testid", "testid", "middle", Photo(20)));
@@ -142,7 +142,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job12_ReNormalize()
+        public void ReNormalizeMapsScoresOnItsTables()
         {
             // the default table: 60 stays 60, 70 lies 4/9 of the way from 90 to 95
             Assert.Equal(60.0, SaaSinterface.ReNormalize(60, null, null), 6);

@@ -89,7 +89,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job1_ChangingFramesEndDone_StillFramesTimeOut()
+        public void ChangingFramesEndDone_StillFramesTimeOut()
         {
             using (LivenessControlWrapper wrapper = NewWrapper(2, 10, DrawFrames(ChangingFrames)))
             {
@@ -108,7 +108,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job1_CameraFramesAreMirroredAndCropped()
+        public void CameraFramesAreMirroredAndCropped()
         {
             string strFolder = DrawFrames(new[] { Color.Red, Color.Blue });
             using (LivenessControlWrapper wrapper = NewWrapper(1, 10, strFolder))
@@ -143,7 +143,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job1_CameraFailuresReachTheCallbacks()
+        public void CameraFailuresReachTheCallbacks()
         {
             // an unreadable frame reaches cbCamera
             string strFolder = DrawFrames();
@@ -169,7 +169,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job2_SwitchCameraMovesToTheNextFolder()
+        public void SwitchCameraMovesToTheNextFolder()
         {
             using (LivenessControlWrapper wrapper = NewWrapper(1, 10, DrawFrames(ChangingFrames), DrawFrames(ChangingFrames)))
             {
@@ -183,7 +183,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job3_PrepareDataGivesJpegAndPackage()
+        public void PrepareDataGivesJpegAndPackage()
         {
             using (LivenessControlWrapper wrapper = NewWrapper(1, 10, DrawFrames(ChangingFrames)))
             {
@@ -211,7 +211,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job4_FrameTimeOf100Frames()
+        public void FrameTimeOf100Frames()
         {
             using (LivenessControlWrapper wrapper = NewWrapper(1, 10, DrawFrames(new[] { Color.Green })))
             {
@@ -256,7 +256,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job5_OwnFramesDriveASession()
+        public void OwnFramesDriveASession()
         {
             LivenessWrapper wrapper = new LivenessWrapper(3, 10, 0, m_lstErrors.Add);
             Assert.Equal(2, RunOwn(wrapper, OwnFrames()));
@@ -279,7 +279,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job5_FailuresOfEngineAndFrames()
+        public void FailuresOfEngineAndFrames()
         {
             // an engine that fails Init
             Assert.False(new LivenessWrapper(11, 10, 0, m_lstErrors.Add).StartLiveness(OwnFrames(), null));

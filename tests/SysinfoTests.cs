@@ -22,7 +22,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job13_InfoStringDescribesTheMachine()
+        public void InfoStringDescribesTheMachine()
         {
             string strInfo = new Sysinfo("Security", "1.2.3").GetInfoString();
             Assert.Contains("\"Product\":\"Security\",", strInfo);
@@ -34,7 +34,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job14_FeedbackReachesTheServerEncrypted()
+        public void FeedbackReachesTheServerEncrypted()
         {
             Sysinfo.ResponseResult = null;
             using (Bitmap bmp = new Bitmap(32, 32))
@@ -78,7 +78,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job14_ImagesToBytesAndPlainRequests()
+        public void ImagesToBytesAndPlainRequests()
         {
             string strFile = Path.GetTempFileName();
             using (Bitmap bmp = new Bitmap(8, 8))
